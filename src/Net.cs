@@ -192,9 +192,6 @@ internal static class Net
         WriteCString(m, 32, joinPort ? 38 : 40, info.GameTitle);
         if (joinPort)
         {
-            // In the join layout the player name written at 74 is then overwritten by the
-            // description written at the same offset.
-            WriteCString(m, 74, 20, info.PlayerName);
             P16(m, 72, 25);
             // The 80-byte field runs from 74 to 153, which fits inside the 212-byte buffer.
             WriteCString(m, 74, 80, info.Description);
