@@ -95,8 +95,8 @@ internal sealed class Installer
         string zip = Path.Combine(Path.GetTempPath(), "dxwrapper.zip");
         using (WebClient wc = new WebClient())
             wc.DownloadFile("https://github.com/elishacloud/dxwrapper/releases/download/v1.9.8700.25/dxwrapper.zip", zip);
-        // ExtractToDirectory throws if a file of the same name already exists in dest.
-        ZipFile.ExtractToDirectory(zip, dest);
+        // Files of the same name already in dest are overwritten.
+        ZipFile.ExtractToDirectory(zip, dest, true);
         // The zip's Stub ddraw.dll, if present, is copied over the ddraw.dll taken from the
         // archive root.
         string stub = Path.Combine(dest, "Stub", "ddraw.dll");
