@@ -133,12 +133,12 @@ internal static class Net
     public static byte[] Msg1A1B1C(ushort type, ushort status)
     {
         // Only 26 and 27 get 1 and 2 trailing words; any other type, 28 included, gets 3.
-        if (type == 27) return MsgExpExp(27, 2, status);
-        if (type == 26) return MsgExpExp(26, 1, status);
-        return MsgExpExp(type, 3, status);
+        if (type == 27) return MsgStatusLast(27, 2, status);
+        if (type == 26) return MsgStatusLast(26, 1, status);
+        return MsgStatusLast(type, 3, status);
     }
 
-    static byte[] MsgExpExp(ushort type, int n, ushort status)
+    static byte[] MsgStatusLast(ushort type, int n, ushort status)
     {
         List<byte> l = new List<byte>(); P16(l, type); P16(l, 0);
         // The status always goes in the last word, e.g. 27 gives type, 0, 0, status.
