@@ -142,7 +142,7 @@ internal static class Net
     {
         List<byte> l = new List<byte>(); P16(l, type); P16(l, 0);
         // The status always goes in the last word, e.g. 27 gives type, 0, 0, status.
-        for (int i = 1; i <= n; i++) P16(l, i == n ? status : (ushort)0);
+        for (int i = 1; i <= n; i++) P16(l, i == n ? status : 0);
         return l.ToArray();
     }
 
