@@ -125,20 +125,20 @@ internal sealed class Installer
         byte[] b = File.ReadAllBytes(src);
         byte[] ipb = Encoding.ASCII.GetBytes(ip);
 
-        foreach (int pair in ServerIpOffsets)
+        foreach (int offset in ServerIpOffsets)
         {
             // keep the original slot length (pad unused bytes with NUL)
-            int end = pair;
+            int end = offset;
             while (end < b.Length && b[end] != 0) end++;
             // Slot capacity equals the length of the current text. A longer address throws before
             // anything is written.
-            int slot = end - pair;
+            int slot = end - offset;
             if (ipb.Length > slot)
-                throw new InvalidOperationException("Server address '" + ip + "' is too long for the slot at 0x" + pair.ToString("X") + " (max " + slot + " chars). Use a shorter address or a hostname-free IP.");
+                throw new InvalidOperationException("Server address '" + ip + "' is too long for the slot at 0x" + offset.ToString("X") + " (max " + slot + " chars). Use a shorter address or a hostname-free IP.");
             // The slot is cleared before copying, so a shorter address leaves no leftover
             // characters.
-            for (int i = 0; i < slot; i++) b[pair + i] = 0;
-            Array.Copy(ipb, 0, b, pair, ipb.Length);
+            for (int i = 0; i < slot; i++) b[offset + i] = 0;
+            Array.Copy(ipb, 0, b, offset, ipb.Length);
         }
         // Only the copy is written. LegalCrime.EXE is read and never modified.
         File.WriteAllBytes(dst, b);
