@@ -119,11 +119,10 @@ internal sealed class Installer
 
     void PatchExe()
     {
-        string ip = resolvedServer;
         string src = Path.Combine(dir, "LegalCrime.EXE");
         string dst = Path.Combine(dir, PatchedExeName);
         byte[] b = File.ReadAllBytes(src);
-        byte[] ipb = Encoding.ASCII.GetBytes(ip);
+        byte[] ipb = Encoding.ASCII.GetBytes(resolvedServer);
 
         foreach (int offset in ServerIpOffsets)
         {
@@ -134,7 +133,7 @@ internal sealed class Installer
             // anything is written.
             int slot = end - offset;
             if (ipb.Length > slot)
-                throw new InvalidOperationException("Server address '" + ip + "' is too long for the slot at 0x" + offset.ToString("X") + " (max " + slot + " chars). Use a shorter address or a hostname-free IP.");
+                throw new InvalidOperationException("Server address '" + resolvedServer + "' is too long for the slot at 0x" + offset.ToString("X") + " (max " + slot + " chars). Use a shorter address or a hostname-free IP.");
             // The slot is cleared before copying, so a shorter address leaves no leftover
             // characters.
             for (int i = 0; i < slot; i++) b[offset + i] = 0;
@@ -142,6 +141,6 @@ internal sealed class Installer
         }
         // Only the copy is written. LegalCrime.EXE is read and never modified.
         File.WriteAllBytes(dst, b);
-        Console.WriteLine("Wrote LegalCrimeOnline.EXE with list servers set to " + ip);
+        Console.WriteLine("Wrote LegalCrimeOnline.EXE with list servers set to " + resolvedServer);
     }
 }
